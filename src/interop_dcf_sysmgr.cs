@@ -393,6 +393,36 @@ namespace dcf_sysmgr
         }
     }
     /// <summary>
+    /// The part a caller reaches: nothing in the library creates the provider, so a caller creates
+    /// it on the manager object to add and remove its handlers.
+    /// </summary>
+    public sealed partial class _ICOMSystemManagerEvents_EventProvider
+    {
+        // Called by Dispose. Ends every subscription and leaves the provider as after the last
+        // remove, so that a later add goes through Init again.
+        private void Finalize()
+        {
+            System.Threading.Monitor.Enter(this);
+            try
+            {
+                if (m_ConnectionPoint != null)
+                {
+                    foreach (_ICOMSystemManagerEvents_SinkHelper tmpSink in m_aEventSinkHelpers)
+                    {
+                        m_ConnectionPoint.Unadvise(tmpSink.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
+        }
+    }
+    /// <summary>
     /// The ComSourceInterfaces string lists the source interface by its full name and is
     /// double-null terminated, as that attribute requires.
     /// </summary>
@@ -423,6 +453,16 @@ namespace dcf_sysmgr
         [DispId(9)]
         [return: MarshalAs(UnmanagedType.BStr)]
         public virtual extern string getSystemName();
+    }
+
+    [ComImport, Guid("3019F879-62DC-4431-8B18-0BD0BAF0D212"), CoClass(typeof(COMSystemManagerClass))]
+    public interface COMSystemManager : ICOMSystemManager
+    {
+    }
+
+    [ComImport, Guid("A59CDE41-729D-4187-8AB5-2F4919000BD1"), CoClass(typeof(COMAppControlClass))]
+    public interface COMAppControl : ICOMAppControl
+    {
     }
 
     [ComImport, Guid("35F5BA30-CB52-436F-9F90-372236441F7D"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None)]
