@@ -218,7 +218,6 @@ namespace dcf_sysmgr
         private IConnectionPointContainer m_ConnectionPointContainer;
         private void Init()
         {
-            IConnectionPoint tmpConnectionPoint = null ;
             // The byte array is passed to the Guid constructor as-is and must identify the event
             // interface that the connection point container is queried for; do not change it on
             // its own.
@@ -242,8 +241,7 @@ namespace dcf_sysmgr
             // If the container has no matching connection point, m_ConnectionPoint ends up null
             // and the following Advise call in the add methods fails.
             m_ConnectionPointContainer.FindConnectionPoint(ref tmpIID, 
-            out tmpConnectionPoint);
-            m_ConnectionPoint = (IConnectionPoint) tmpConnectionPoint;
+            out m_ConnectionPoint);
             // The list is created fresh here, so after the last handler is removed and the list
             // set to null, the next add rebuilds both the connection point and the list.
             m_aEventSinkHelpers = new System.Collections.ArrayList();
@@ -262,11 +260,9 @@ namespace dcf_sysmgr
                     Init();
                 }
                 _ICOMSystemManagerEvents_SinkHelper tmpEventSinkHelper = new _ICOMSystemManagerEvents_SinkHelper();
-                int tmpCookie = 0;
                 // Each added handler gets its own sink and its own Advise, so the source calls
                 // every sink separately. The cookie is kept because Unadvise needs it on removal.
-                m_ConnectionPoint.Advise(tmpEventSinkHelper, out tmpCookie);
-                tmpEventSinkHelper.m_dwCookie = tmpCookie;
+                m_ConnectionPoint.Advise(tmpEventSinkHelper, out tmpEventSinkHelper.m_dwCookie);
                 // Only the systemStatusChanged delegate is set on this sink, so
                 // processStatusChanged calls reaching it do nothing.
                 tmpEventSinkHelper.m_systemStatusChangedDelegate = eventHandler;
@@ -330,9 +326,7 @@ namespace dcf_sysmgr
                     Init();
                 }
                 _ICOMSystemManagerEvents_SinkHelper tmpEventSinkHelper = new _ICOMSystemManagerEvents_SinkHelper();
-                int tmpCookie = 0;
-                m_ConnectionPoint.Advise(tmpEventSinkHelper, out tmpCookie);
-                tmpEventSinkHelper.m_dwCookie = tmpCookie;
+                m_ConnectionPoint.Advise(tmpEventSinkHelper, out tmpEventSinkHelper.m_dwCookie);
                 // Only the processStatusChanged delegate is set on this sink, so
                 // systemStatusChanged calls reaching it are ignored by the null check.
                 tmpEventSinkHelper.m_processStatusChangedDelegate = eventHandler;
