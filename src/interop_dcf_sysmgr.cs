@@ -281,12 +281,10 @@ namespace dcf_sysmgr
                 if (m_aEventSinkHelpers != null)
                 {
                     int tmpAdviseCount = m_aEventSinkHelpers.Count;
-                    for (int i = 0; (i < tmpAdviseCount); i = (i + 1))
+                    for (int i = 0; i < tmpAdviseCount; i++)
                     {
-                        _ICOMSystemManagerEvents_SinkHelper tmpSink = ((_ICOMSystemManagerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
-                        if ((((tmpSink.m_systemStatusChangedDelegate != null) 
-                                    && (tmpSink.m_systemStatusChangedDelegate.Equals(eventHandler) == true)) 
-                                    == true))
+                        _ICOMSystemManagerEvents_SinkHelper tmpSink = (_ICOMSystemManagerEvents_SinkHelper)m_aEventSinkHelpers[i];
+                        if (tmpSink.m_systemStatusChangedDelegate != null && tmpSink.m_systemStatusChangedDelegate.Equals(eventHandler))
                         {
                             // Only the first sink whose delegate equals the handler is removed. A
                             // handler added twice needs two removes, and each remove unadvises
@@ -296,7 +294,7 @@ namespace dcf_sysmgr
                             // The count was taken before RemoveAt, so a value above one means
                             // other sinks are still advised and the shared connection point must
                             // stay alive.
-                            if ((tmpAdviseCount > 1))
+                            if (tmpAdviseCount > 1)
                             {
                                 break;
                             }
@@ -345,19 +343,17 @@ namespace dcf_sysmgr
                 if (m_aEventSinkHelpers != null)
                 {
                     int tmpAdviseCount = m_aEventSinkHelpers.Count;
-                    for (int i = 0; (i < tmpAdviseCount); i = (i + 1))
+                    for (int i = 0; i < tmpAdviseCount; i++)
                     {
-                        _ICOMSystemManagerEvents_SinkHelper tmpSink = ((_ICOMSystemManagerEvents_SinkHelper)(m_aEventSinkHelpers[i]));
-                        if ((((tmpSink.m_processStatusChangedDelegate != null) 
-                                    && (tmpSink.m_processStatusChangedDelegate.Equals(eventHandler) == true)) 
-                                    == true))
+                        _ICOMSystemManagerEvents_SinkHelper tmpSink = (_ICOMSystemManagerEvents_SinkHelper)m_aEventSinkHelpers[i];
+                        if (tmpSink.m_processStatusChangedDelegate != null && tmpSink.m_processStatusChangedDelegate.Equals(eventHandler))
                         {
                             // Same rule as for systemStatusChanged: one matching sink per call,
                             // and the connection point is released only when the list held just
                             // this one.
                             m_aEventSinkHelpers.RemoveAt(i);
                             m_ConnectionPoint.Unadvise(tmpSink.m_dwCookie);
-                            if ((tmpAdviseCount > 1))
+                            if (tmpAdviseCount > 1)
                             {
                                 break;
                             }
@@ -378,7 +374,7 @@ namespace dcf_sysmgr
         {
             // The cast throws if the object is not a connection point container. Nothing is
             // advised until the first handler is added.
-            m_ConnectionPointContainer = ((IConnectionPointContainer)(con));
+            m_ConnectionPointContainer = (IConnectionPointContainer)con;
         }
         public void Dispose()
         {
