@@ -181,27 +181,21 @@ namespace dcf_sysmgr
         /// Cookie returned by Advise. Zero until the sink is advised; remove passes it to Unadvise.
         /// </summary>
         public int m_dwCookie ; 
-        public void systemStatusChanged (SYSTEM_STATE a) 
+        public void systemStatusChanged (SYSTEM_STATE SYSTEM_STATE) 
         {
            // A sink carries at most one non-null delegate, so calls for the event it was not
            // created for return without effect.
            if (m_systemStatusChangedDelegate != null)
            {
-               m_systemStatusChangedDelegate (a) ; 
-               return ;
+               m_systemStatusChangedDelegate (SYSTEM_STATE) ; 
            }
-           
-           return ; 
         }
-        public void processStatusChanged (int a, PROCESS_STATE b) 
+        public void processStatusChanged (int process_index, PROCESS_STATE PROCESS_STATE) 
         {
            if (m_processStatusChangedDelegate != null)
            {
-               m_processStatusChangedDelegate (a, b) ; 
-               return ;
+               m_processStatusChangedDelegate (process_index, PROCESS_STATE) ; 
            }
-           
-           return ; 
         }
         public _ICOMSystemManagerEvents_systemStatusChangedEventHandler m_systemStatusChangedDelegate ; 
         public _ICOMSystemManagerEvents_processStatusChangedEventHandler m_processStatusChangedDelegate ; 
@@ -210,7 +204,6 @@ namespace dcf_sysmgr
             m_dwCookie = 0 ; 
             m_systemStatusChangedDelegate = null ; 
             m_processStatusChangedDelegate = null ; 
-            return ; 
         }
     }
     sealed partial class _ICOMSystemManagerEvents_EventProvider : _ICOMSystemManagerEvents_Event, IDisposable
